@@ -90,7 +90,7 @@ namespace Launcher
 
                 File.Copy(currentExe, targetExe, true);
 
-                var cfg = new EloraConfig { DirFileChose = dir, QuickLaunch = false, VolumeSettings = 50 };
+                var cfg = new ObrorioConfig { DirFileChose = dir, QuickLaunch = false, VolumeSettings = 50 };
                 cfg.Save(dir);
 
                 // The intro and icon come from the setup program's own folder and are skipped when
