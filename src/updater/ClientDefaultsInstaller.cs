@@ -28,7 +28,7 @@ namespace updater
 
             foreach (var resName in names)
             {
-                if (!resName.StartsWith(ResourcePrefix, StringComparison.OrdinalIgnoreCase))
+                if (!resName.Replace('/', '\\').StartsWith(ResourcePrefix, StringComparison.OrdinalIgnoreCase))
                     continue;
 
                 var relative = resName.Substring(ResourcePrefix.Length);
