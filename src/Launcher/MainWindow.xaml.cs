@@ -17,8 +17,8 @@ namespace Launcher
 
         private ObrorioConfig _cfg;
 
-        // Ustaw na swój folder z manifest.json i plikami
-        private const string ManifestUrl = "http://203.0.113.10/api/files/manifest.json";
+        // Ustaw na swój folder z manifest.json i plikami (tylko https: manifest podaje hashe plików)
+        private const string ManifestUrl = "https://203.0.113.10/api/files/manifest.json";
 
         // Nazwa pliku .exe, który chcesz uruchomić po sukcesie
         private const string ClientExeName = "MirevanClient.exe";
@@ -259,38 +259,49 @@ namespace Launcher
         {
             var localPath = ResolveLocalPath(f.path);
             var url = CombineUrl(baseUrl, f.path);
+            if (!url.StartsWith("https://", StringComparison.OrdinalIgnoreCase))
+                throw new Exception("Download address is not https: " + url);
 
             var tmpFile = Path.Combine(_tmpDir, $"{Guid.NewGuid():N}.tmp");
 
-            using (var resp = await _httpClient.GetAsync(url, HttpCompletionOption.ResponseHeadersRead, token))
+            try
             {
-                resp.EnsureSuccessStatusCode();
-
-                var totalBytes = resp.Content.Headers.ContentLength ?? -1L;
-                var received = 0L;
-
-                using (var stream = await resp.Content.ReadAsStreamAsync())
-                using (var fs = new FileStream(tmpFile, FileMode.Create, FileAccess.Write, FileShare.None, 8192, true))
+                using (var resp = await _httpClient.GetAsync(url, HttpCompletionOption.ResponseHeadersRead, token))
                 {
-                    var buffer = new byte[8192];
-                    int read;
+                    resp.EnsureSuccessStatusCode();
 
-                    while ((read = await stream.ReadAsync(buffer, 0, buffer.Length, token)) > 0)
+                    var totalBytes = resp.Content.Headers.ContentLength ?? -1L;
+                    var received = 0L;
+
+                    using (var stream = await resp.Content.ReadAsStreamAsync())
+                    using (var fs = new FileStream(tmpFile, FileMode.Create, FileAccess.Write, FileShare.None, 8192, true))
                     {
-                        await fs.WriteAsync(buffer, 0, read, token);
-                        received += read;
+                        var buffer = new byte[8192];
+                        int read;
 
-                        if (totalBytes > 0)
+                        while ((read = await stream.ReadAsync(buffer, 0, buffer.Length, token)) > 0)
                         {
-                            int filePct = (int)(received * 100.0 / totalBytes);
-                            SetFilePercent(filePct);
-                        }
-                        else
-                        {
-                            SetFilePercent(null);
+                            await fs.WriteAsync(buffer, 0, read, token);
+                            received += read;
+
+                            if (totalBytes > 0)
+                            {
+                                int filePct = (int)(received * 100.0 / totalBytes);
+                                SetFilePercent(filePct);
+                            }
+                            else
+                            {
+                                SetFilePercent(null);
+                            }
                         }
                     }
                 }
+            }
+            catch
+            {
+                // nieudane lub przerwane pobieranie - usuń niepełny plik tymczasowy
+                File.Delete(tmpFile);
+                throw;
             }
 
             // nadpisz / zastąp plik
