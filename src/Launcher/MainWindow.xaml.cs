@@ -252,7 +252,7 @@ namespace Launcher
         }
 
         // ===========================
-        //  Download & Extract
+        //  Download
         // ===========================
 
         private async Task DownloadAndMoveFile(string baseUrl, ManifestFile f, CancellationToken token)
@@ -462,8 +462,8 @@ namespace Launcher
             return full;
         }
 
-        private static string CombineUrl(string b, string r) =>
-            (b.EndsWith("/") ? b : b + "/") + r.Replace("\\", "/");
+        private static string CombineUrl(string baseUrl, string relPath) =>
+            (baseUrl.EndsWith("/") ? baseUrl : baseUrl + "/") + relPath.Replace("\\", "/");
 
         public class Manifest
         {
