@@ -64,14 +64,14 @@ namespace Launcher
             {
                 if (!Directory.Exists(dir))
                 {
-                    var r = MessageBox.Show(
+                    var answer = MessageBox.Show(
                         $"Folder nie istnieje:\n{dir}\n\nUtworzyć go?",
                         "Instalacja",
                         MessageBoxButton.YesNo,
                         MessageBoxImage.Question);
 
                     // Declining leaves the window open with no error shown.
-                    if (r != MessageBoxResult.Yes)
+                    if (answer != MessageBoxResult.Yes)
                         return;
 
                     Directory.CreateDirectory(dir);
@@ -143,8 +143,8 @@ namespace Launcher
 
                 // COM is reached through late binding with dynamic, so no interop assembly is
                 // referenced.
-                var t = Type.GetTypeFromProgID("WScript.Shell");
-                dynamic shell = Activator.CreateInstance(t);
+                var shellType = Type.GetTypeFromProgID("WScript.Shell");
+                dynamic shell = Activator.CreateInstance(shellType);
                 dynamic shortcut = shell.CreateShortcut(linkPath);
 
                 shortcut.TargetPath = targetExe;
