@@ -24,9 +24,8 @@ namespace updater
             Directory.CreateDirectory(targetRoot);
 
             var asm = Assembly.GetExecutingAssembly();
-            var names = asm.GetManifestResourceNames();
 
-            foreach (var resName in names)
+            foreach (var resName in asm.GetManifestResourceNames())
             {
                 if (!resName.Replace('/', '\\').StartsWith(ResourcePrefix, StringComparison.OrdinalIgnoreCase))
                     continue;
